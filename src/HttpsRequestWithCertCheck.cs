@@ -42,42 +42,42 @@ namespace HttpsRequestWithCertCheck
             // that require them would fail.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(aUrl);
-            request.Method = aMethod;
-            request.ContentType = aContentType;
-            request.Timeout = aTimeout;
-            // The callback is attached to this request only, so the process-wide
-            // ServicePointManager validation is left untouched for other callers in the same host.
-            request.ServerCertificateValidationCallback += ValidateRemoteCertificate;
-
-            if (!string.IsNullOrEmpty(aAuthorizationHeader)) 
-                request.Headers["Authorization"] = aAuthorizationHeader;
-
-            if (!string.IsNullOrEmpty(aBody))
-            {
-                // The body goes out as UTF-8; an empty or null body sends no request stream at
-                // all, which is the path every DELETE and GET takes.
-                byte[] bodyArray = new UTF8Encoding().GetBytes(aBody);
-
-                // Writing the body opens the connection, so this must come after all headers are
-                // set; headers changed after GetRequestStream throw.
-                using (Stream requestStream = request.GetRequestStream())
-                {
-                    requestStream.Write(bodyArray, 0, bodyArray.Length);
-                }
-            }           
-            
             WebExceptionStatus exceptionStatus = WebExceptionStatus.UnknownError;
             HttpStatusCode? statusCode = null;
             string responseBody = null;
-            
+
             try
             {
                 // The inner catch handles transport and HTTP failures; the outer one turns
                 // anything else, such as a bad URL scheme or an unreadable response stream, into
                 // UnknownError with the message as the body.
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(aUrl);
+                request.Method = aMethod;
+                request.ContentType = aContentType;
+                request.Timeout = aTimeout;
+                // The callback is attached to this request only, so the process-wide
+                // ServicePointManager validation is left untouched for other callers in the same host.
+                request.ServerCertificateValidationCallback += ValidateRemoteCertificate;
+
+                if (!string.IsNullOrEmpty(aAuthorizationHeader)) 
+                    request.Headers["Authorization"] = aAuthorizationHeader;
+
                 try
                 {
+                    if (!string.IsNullOrEmpty(aBody))
+                    {
+                        // The body goes out as UTF-8; an empty or null body sends no request stream at
+                        // all, which is the path every DELETE and GET takes.
+                        byte[] bodyArray = new UTF8Encoding().GetBytes(aBody);
+
+                        // Writing the body opens the connection, so this must come after all headers are
+                        // set; headers changed after GetRequestStream throw.
+                        using (Stream requestStream = request.GetRequestStream())
+                        {
+                            requestStream.Write(bodyArray, 0, bodyArray.Length);
+                        }
+                    }           
+
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
                         using (StreamReader reader = new StreamReader(response.GetResponseStream()))
