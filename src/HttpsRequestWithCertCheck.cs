@@ -145,7 +145,7 @@ namespace HttpsRequestWithCertCheck
             {
                 // WebClientEx is used so downloads get the same strict certificate check as
                 // PerformHttp.
-                using (WebClientEx client = new WebClientEx())
+                using (WebClientEx client = new WebClientEx() { Timeout = aTimeout })
                 { 
                     // On success the file is written to the destination path and the record
                     // carries an empty body and a 0 response code, since no status code is read on
@@ -367,19 +367,22 @@ namespace HttpsRequestWithCertCheck
     // Or else it uses the default .Net checkers
     class WebClientEx : WebClient
     {
+        public int Timeout { get; set; }
+
         protected static bool ValidateRemoteCertificate(object aSender, X509Certificate aCertificate, X509Chain aChain, SslPolicyErrors aPolicyErrors)
         {
             return aPolicyErrors == SslPolicyErrors.None;
         }
 
         /// <summary>
-        /// Each request WebClient creates gets the strict callback before it is sent; later
-        /// WebClient settings are applied to the returned request as usual.
+        /// Each request WebClient creates gets the strict callback and the download's timeout
+        /// before it is sent; later WebClient settings are applied to the returned request as usual.
         /// </summary>
         protected override WebRequest GetWebRequest(Uri address)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
             request.ServerCertificateValidationCallback += ValidateRemoteCertificate;
+            request.Timeout = Timeout;
 
             return request;
         }
