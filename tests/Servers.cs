@@ -81,7 +81,9 @@ namespace Tests
                 try
                 {
                     HttpListenerContext context = mListener.GetContext();
-                    ThreadPool.QueueUserWorkItem(_ => Answer(context));
+                    // A thread of its own, so that a slow reply holds no pool thread that the
+                    // client's timeout needs.
+                    new Thread(() => Answer(context)) { IsBackground = true }.Start();
                 }
                 catch (Exception)
                 {
