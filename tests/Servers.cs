@@ -159,34 +159,33 @@ namespace Tests
 
         private Process Start(string aProgram, string aArguments)
         {
+            // Errors are read synchronously, and the servers' quiet output not at all, because
+            // asynchronous reads hold pool threads that the client's timeouts need.
             ProcessStartInfo info = new ProcessStartInfo(aProgram, aArguments)
             {
                 WorkingDirectory = mFolder,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
-                RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            Process process = Process.Start(info);
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
+            return Process.Start(info);
         }
 
         private void Run(string aProgram, string aArguments)
         {
             using (Process process = Start(aProgram, aArguments))
             {
+                string errors = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 if (process.ExitCode != 0)
-                    throw new InvalidOperationException(aProgram + " " + aArguments + " exited with " + process.ExitCode);
+                    throw new InvalidOperationException(aProgram + " " + aArguments + " failed: " + errors);
             }
         }
 
         private string Serve(string aName)
         {
             int port = Host.FreePort();
-            mServers.Add(Start("openssl", "s_server -www -accept 127.0.0.1:" + port + " -cert " + aName + ".pem -key " + aName + ".key"));
+            mServers.Add(Start("openssl", "s_server -quiet -www -accept 127.0.0.1:" + port + " -cert " + aName + ".pem -key " + aName + ".key"));
 
             for (int attempt = 0; attempt < 100; attempt++)
             {
