@@ -128,9 +128,7 @@ namespace HttpsRequestWithCertCheck
                 ResponseBody = responseBody ?? "",
             };
 
-            string jsonResult = JsonConvert.SerializeObject(result);
-
-            return jsonResult;
+            return JsonConvert.SerializeObject(result);
         }
 
         protected static string DownloadFile(string aUrl, string aDestination, int aTimeout)
@@ -188,9 +186,7 @@ namespace HttpsRequestWithCertCheck
                 ResponseBody = responseBody ?? "",
             };
 
-            string jsonResult = JsonConvert.SerializeObject(result);
-
-            return jsonResult;
+            return JsonConvert.SerializeObject(result);
         }
 
 
